@@ -249,8 +249,8 @@ namespace CollageToPDF.Core.Services
             // example, RGB (255, 128, 0) gives K = 0, C = 0, M ≈ 0.5 and Y = 1.
             double rn = r / 255.0, gn = g / 255.0, bn = b / 255.0;
             double kf = 1.0 - Math.Max(rn, Math.Max(gn, bn));
-            // This guard stops denom from reaching about 0 for near-black pixels.
-            if (kf >= 0.9999) return (0, 0, 0, 0);
+            // This guard stops denom from reaching about 0: a near-black pixel is black ink only.
+            if (kf >= 0.9999) return (0, 0, 0, kf);
             double denom = 1.0 - kf;
             double c    = (1.0 - rn - kf) / denom;
             double m    = (1.0 - gn - kf) / denom;
