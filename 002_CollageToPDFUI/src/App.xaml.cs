@@ -28,6 +28,9 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // The activation dialog can be the first window; closing it must not end the app before
+        // the main window opens.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         _licenseStore = new LicenseStore();
         var httpClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -46,6 +49,8 @@ public partial class App : Application
 
         var mainWindow = new MainWindow();
         mainWindow.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        MainWindow = mainWindow;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         mainWindow.Show();
     }
 

@@ -482,7 +482,7 @@ public class CropViewModel : INotifyPropertyChanged
         CropRect = CropRect.Full;
         RenderWorkingCopy();
     }
-    private static BitmapSource SKBitmapToBitmapSource(SKBitmap bitmap)
+    internal static BitmapSource SKBitmapToBitmapSource(SKBitmap bitmap)
     {
         using var skImage = SKImage.FromBitmap(bitmap);
         // PNG keeps the alpha, so the transparent areas left by rotation stay transparent in the

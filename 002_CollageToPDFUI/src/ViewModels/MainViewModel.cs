@@ -868,7 +868,7 @@ public class MainViewModel : INotifyPropertyChanged
     /// <summary>
     /// Renderiza todas las páginas del collage en bitmaps de alta resolución (200 DPI).
     /// </summary>
-    private static List<SKBitmap> RenderAllPagesForPrint(
+    internal static List<SKBitmap> RenderAllPagesForPrint(
         List<string> imagePaths,
         PageConfig config,
         GridLayout layout)
