@@ -27,6 +27,7 @@ public class InkEstimationViewModel : INotifyPropertyChanged
     private readonly bool _isColorPrint;
     private readonly LicenseStore? _licenseStore;
     private readonly string? _windowsPrinterName;
+    private readonly decimal _paperAreaRatio;
 
     public event PropertyChangedEventHandler? PropertyChanged;
     private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
@@ -241,7 +242,8 @@ public class InkEstimationViewModel : INotifyPropertyChanged
         float areaRatio = paperWidthMm * paperHeightMm / 62370f;
         // The backing field is set directly, so the clamp in the setter is skipped and no change
         // notifications fire. A negative saved cost would pass through unchanged.
-        _paperCostPerPage = savedSettings.PaperCostPerPage * (decimal)areaRatio;
+        _paperAreaRatio = (decimal)areaRatio;
+        _paperCostPerPage = savedSettings.PaperCostPerPage * _paperAreaRatio;
 
         PaperSizeNameDisplay = paperSizeName ?? "A4 (210×297 mm)";
 
@@ -304,12 +306,11 @@ public class InkEstimationViewModel : INotifyPropertyChanged
             {
                 SelectedPrinterName = SelectedPrinterName,
                 MarkupPercent = MarkupPercent,
-                PaperCostPerPage = PaperCostPerPage,
+                PaperCostPerPage = PaperCostPerPage / _paperAreaRatio,
                 CorrectionFactor = CorrectionFactor
             };
-            // Calculate saves PaperCostPerPage, which is already area-scaled, and the constructor
-            // scales it again on the next load. On a non-A4 size the stored value drifts with
-            // every calculation.
+            // PaperCostPerPage is area-scaled, so it is saved back in A4 terms, which is how the
+            // constructor reads it on the next load.
             settings.Save();
 
             PageCoverages.Clear();
