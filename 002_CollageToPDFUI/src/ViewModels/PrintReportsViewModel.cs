@@ -74,9 +74,9 @@ namespace CollageToPDF.UI.ViewModels
             ClearAllCommand = new RelayCommand(ClearAll);
             ExportCsvCommand = new RelayCommand(ExportCsv);
 
-            // The setter only fires when the value changes, and "Hoy" is already the field's
-            // initial value, so this assignment does not load data by itself.
-            FilterMode = "Hoy";
+            // FilterMode already starts as "Hoy", so its setter would not load anything: today's
+            // data is loaded here.
+            RefreshData();
         }
 
         private void ApplyFilter(string? mode)
