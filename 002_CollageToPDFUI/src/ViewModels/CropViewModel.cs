@@ -115,12 +115,12 @@ public class CropViewModel : INotifyPropertyChanged
             _outputWidth = value;
             OnPropertyChanged();
             
-            if (_lockAspectRatio && _originalBitmap != null && _originalBitmap.Width > 0)
+            if (_lockAspectRatio && _workingCopy != null && _workingCopy.Width > 0)
             {
-                // Locked sizing always uses the original bitmap's proportions. For an 800×600
-                // original, setting width 400 gives height (int)(400 × 0.75) = 300. The result is
-                // truncated, not rounded.
-                double ratio = (double)_originalBitmap.Height / _originalBitmap.Width;
+                // Locked sizing uses the working copy's proportions, so it follows a crop. For an
+                // 800×600 image, setting width 400 gives height (int)(400 × 0.75) = 300. The
+                // result is truncated, not rounded.
+                double ratio = (double)_workingCopy.Height / _workingCopy.Width;
                 int newHeight = (int)(value * ratio);
                 if (newHeight != _outputHeight)
                 {
@@ -141,9 +141,9 @@ public class CropViewModel : INotifyPropertyChanged
             _outputHeight = value;
             OnPropertyChanged();
             
-            if (_lockAspectRatio && _originalBitmap != null && _originalBitmap.Height > 0)
+            if (_lockAspectRatio && _workingCopy != null && _workingCopy.Height > 0)
             {
-                double ratio = (double)_originalBitmap.Width / _originalBitmap.Height;
+                double ratio = (double)_workingCopy.Width / _workingCopy.Height;
                 int newWidth = (int)(value * ratio);
                 if (newWidth != _outputWidth)
                 {
@@ -473,7 +473,7 @@ public class CropViewModel : INotifyPropertyChanged
         _workingCopy = cropped;
         
         // Width is set before height. With the lock on, the width setter already derives a height
-        // from the original's ratio, and the explicit height assignment then overrides it.
+        // from the cropped copy's ratio, and the explicit height assignment then overrides it.
         OutputWidth = _workingCopy.Width;
         OutputHeight = _workingCopy.Height;
         
@@ -552,11 +552,11 @@ public class CropViewModel : INotifyPropertyChanged
             int newW = Math.Clamp(_dragStartWidth + deltaW, 50, 5000);
             int newH = Math.Clamp(_dragStartHeight + deltaH, 50, 5000);
             
-            // The aspect ratio comes from the original bitmap, not from the working copy. After a
-            // crop that changed proportions, resizing by drag follows the original proportions.
-            double ratio = (double)_originalBitmap!.Width / _originalBitmap.Height;
+            // The aspect ratio comes from the working copy, so after a crop that changed
+            // proportions, resizing by drag follows the cropped proportions.
+            double ratio = (double)_workingCopy!.Width / _workingCopy.Height;
             // The axis that moved more drives the size, and the other side is derived from it. For
-            // a 4:3 original, dragging to newW=800 gives newH=600.
+            // a 4:3 image, dragging to newW=800 gives newH=600.
             if (Math.Abs(dx) > Math.Abs(dy))
             {
                 newH = (int)(newW / ratio);
@@ -567,8 +567,8 @@ public class CropViewModel : INotifyPropertyChanged
             }
             
             // Both sides are clamped to 50..5000 again after the ratio step. With LockAspectRatio
-            // on, each setter also rewrites the other side from the original ratio, so the last
-            // assignment wins.
+            // on, each setter also rewrites the other side from the working copy's ratio, so the
+            // last assignment wins.
             OutputWidth = Math.Clamp(newW, 50, 5000);
             OutputHeight = Math.Clamp(newH, 50, 5000);
             
