@@ -245,7 +245,8 @@ public class MainViewModel : INotifyPropertyChanged
         get
         {
             if (!HasImages || TotalPages <= 0) return "";
-            int imagesPerPage = (int)Math.Ceiling((double)Images.Count / TotalPages);
+            string? gridOption = SelectedGridOverride == "Auto" ? null : SelectedGridOverride;
+            int imagesPerPage = GridService.CalculateGrid(Images.Count, null, gridOption, CurrentConfig).Capacity;
             int start = CurrentPage * imagesPerPage + 1;
             int end = Math.Min((CurrentPage + 1) * imagesPerPage, Images.Count);
             return $"Imágenes {start}-{end} de {Images.Count}";
