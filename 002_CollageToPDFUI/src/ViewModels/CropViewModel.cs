@@ -628,8 +628,11 @@ public class CropViewModel : INotifyPropertyChanged
                 h = -h;
             }
             
-            // x is clamped before w, so the box origin first stays inside [0, 1-w]. The width is
-            // then limited to what is left to the right edge, so x+w never exceeds 1.
+            // The box is never larger than the image, so [0, 1-w] is a valid range. x is clamped
+            // before w, so the box origin first stays inside it. The width is then limited to what
+            // is left to the right edge, so x+w never exceeds 1.
+            w = Math.Min(w, 1.0);
+            h = Math.Min(h, 1.0);
             x = Math.Clamp(x, 0, 1.0 - w); // Mantener dentro del área visible
             y = Math.Clamp(y, 0, 1.0 - h);
             
