@@ -447,7 +447,16 @@ public class CropViewModel : INotifyPropertyChanged
     private void ApplyCrop()
     {
         if (_workingCopy is null || CropRect.IsFull) return;
-        var cr = CropRect;
+        // The rect is drawn over the preview turned clockwise by _rotation, so it is turned back
+        // by the same quarter turn before it is cut from the unrotated working copy.
+        var r = CropRect;
+        var cr = _rotation switch
+        {
+            90 => new CropRect(r.Y, 1 - r.X - r.W, r.H, r.W),
+            180 => new CropRect(1 - r.X - r.W, 1 - r.Y - r.H, r.W, r.H),
+            270 => new CropRect(1 - r.Y - r.H, r.X, r.H, r.W),
+            _ => r
+        };
         // The normalised rect becomes pixels with truncation. For example, 1000 px wide with
         // X=0.05 and W=0.90 gives cropX=50 and cropW=900. Width and height are then cut so the
         // region stays inside the bitmap.
