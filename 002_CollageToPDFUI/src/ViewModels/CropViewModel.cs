@@ -690,10 +690,16 @@ public class CropViewModel : INotifyPropertyChanged
     /// </summary>
     private void Apply()
     {
+        // ApplyCrop resets the output size to the cropped size, so the size asked for in resize
+        // mode is kept aside and restored before ApplyResize.
+        var (width, height) = (_outputWidth, _outputHeight);
         if (IsCropMode)
             ApplyCrop();
         if (IsResizeMode)
+        {
+            (_outputWidth, _outputHeight) = (width, height);
             ApplyResize();
+        }
         // A copy is returned, so the result does not depend on the working copy's lifetime.
         ProcessedResult = _workingCopy!.Copy();
         RequestClose?.Invoke(true);
