@@ -474,10 +474,13 @@ public class InkEstimationViewModel : INotifyPropertyChanged
     private void RefreshProfiles()
     {
         // The collection is cleared and refilled in place rather than replaced, so bindings keep
-        // the same instance.
+        // the same instance. Clearing makes the combo's binding write null into the selection, so
+        // the selected name is kept aside and restored after the refill.
+        var selected = SelectedPrinterName;
         PrinterProfiles.Clear();
         foreach (var p in _printerDb.GetAllProfiles())
             PrinterProfiles.Add(p);
+        SelectedPrinterName = selected;
         OnPropertyChanged(nameof(CanDeleteSelected));
     }
 
