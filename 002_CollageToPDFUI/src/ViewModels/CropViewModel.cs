@@ -637,13 +637,14 @@ public class CropViewModel : INotifyPropertyChanged
                 h = -h;
             }
             
-            // The box is never larger than the image, so [0, 1-w] is a valid range. x is clamped
-            // before w, so the box origin first stays inside it. The width is then limited to what
-            // is left to the right edge, so x+w never exceeds 1.
+            // The box is never larger than the image, so [0, 1-max(w, MIN_SIZE)] is a valid range.
+            // x is clamped before w, so the box origin first stays inside it and leaves at least
+            // MIN_SIZE to the right edge. The width is then limited to what is left to that edge, so
+            // x+w never exceeds 1.
             w = Math.Min(w, 1.0);
             h = Math.Min(h, 1.0);
-            x = Math.Clamp(x, 0, 1.0 - w); // Mantener dentro del área visible
-            y = Math.Clamp(y, 0, 1.0 - h);
+            x = Math.Clamp(x, 0, 1.0 - Math.Max(w, MIN_SIZE)); // Mantener dentro del área visible
+            y = Math.Clamp(y, 0, 1.0 - Math.Max(h, MIN_SIZE));
             
             // Recalcular con mínimo
             w = Math.Clamp(w, MIN_SIZE, 1.0 - x);
