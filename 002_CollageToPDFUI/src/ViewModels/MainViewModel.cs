@@ -730,6 +730,9 @@ public class MainViewModel : INotifyPropertyChanged
         IsGenerating = true;
         StatusMessage = "Enviando a impresora...";
 
+        // Declared outside the try so the finally block releases the page bitmaps whether the
+        // print succeeds or fails.
+        List<System.Drawing.Bitmap> printBitmaps = [];
         try
         {
             var imagePaths = Images.Select(i => i.FilePath).ToList();
@@ -748,7 +751,7 @@ public class MainViewModel : INotifyPropertyChanged
             });
 
             // Convertir SKBitmap → Drawing.Bitmap manteniendo el canal alpha
-            var printBitmaps = pageBitmaps.Select(skbmp =>
+            printBitmaps = pageBitmaps.Select(skbmp =>
             {
                 var bmp = new System.Drawing.Bitmap(skbmp.Width, skbmp.Height,
                     System.Drawing.Imaging.PixelFormat.Format32bppArgb);
@@ -862,6 +865,8 @@ public class MainViewModel : INotifyPropertyChanged
         }
         finally
         {
+            foreach (var page in printBitmaps)
+                page.Dispose();
             IsGenerating = false;
         }
     }
