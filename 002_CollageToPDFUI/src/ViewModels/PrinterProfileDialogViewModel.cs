@@ -149,6 +149,9 @@ public class PrinterProfileDialogViewModel : INotifyPropertyChanged
             _name = existing.Name;
             _brand = existing.Brand;
             _type = existing.Type;
+            // A color the profile has no cartridge for starts at yield zero, so saving leaves it
+            // out again instead of adding it with the defaults.
+            _negroYield = _cianYield = _magentaYield = _yellowYield = 0;
             foreach (var c in existing.Cartridges)
             {
                 // Matching is exact and case-sensitive on the stored color names. Colors not
