@@ -708,11 +708,11 @@ public class CropViewModel : INotifyPropertyChanged
 
     private void SwapDimensions()
     {
-        // The old width is saved first, because the width setter may rewrite _outputHeight when
-        // the lock is on.
-        int temp = _outputWidth;
-        OutputWidth = _outputHeight;
-        OutputHeight = temp;
+        // The backing fields are swapped directly, because with the lock on each setter would
+        // rewrite the other side from the ratio.
+        (_outputWidth, _outputHeight) = (_outputHeight, _outputWidth);
+        OnPropertyChanged(nameof(OutputWidth));
+        OnPropertyChanged(nameof(OutputHeight));
     }
 
     /// <summary>
