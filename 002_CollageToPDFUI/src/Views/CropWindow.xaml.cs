@@ -258,6 +258,8 @@ public partial class CropWindow : Window
             // Resize mode always drags the bottom-right corner, whatever point is clicked.
             _vm.StartDrag(CropViewModel.HandleType.BottomRight, pos);
             PreviewImage.Cursor = Cursors.None;
+            // Capturing the mouse keeps the release seen when it happens outside the image.
+            PreviewImage.CaptureMouse();
             return;
         }
 
@@ -265,9 +267,12 @@ public partial class CropWindow : Window
         {
             var handle = HitTest(pos);
             _vm.StartDrag(handle, pos);
-            // Hide the cursor while a handle or the crop area is being dragged
+            // Hide the cursor and capture the mouse while a handle or the crop area is being dragged
             if (handle != CropViewModel.HandleType.None)
+            {
                 PreviewImage.Cursor = Cursors.None;
+                PreviewImage.CaptureMouse();
+            }
         }
     }
 
@@ -310,6 +315,7 @@ public partial class CropWindow : Window
     {
         // The drag ends and the cursor is reset even when no drag was started.
         _vm.EndDrag();
+        PreviewImage.ReleaseMouseCapture();
         PreviewImage.Cursor = Cursors.Cross;
     }
 
