@@ -448,8 +448,8 @@ public class MainViewModel : INotifyPropertyChanged
             }, token);
 
             // A newer call may have cancelled this token while rendering ran. Its result is then
-            // dropped, so an older page never replaces a newer preview.
-            token.ThrowIfCancellationRequested();
+            // disposed and dropped, so an older page never replaces a newer preview.
+            if (token.IsCancellationRequested) { bitmap.Dispose(); return; }
             PreviewBitmap = bitmap;
             TotalPages = pages;
             // Re-clamp CurrentPage si la página actual quedó fuera de rango
@@ -660,6 +660,8 @@ public class MainViewModel : INotifyPropertyChanged
 
     private void ClearImages()
     {
+        // A preview still rendering is cancelled, so it cannot show the cleared images again.
+        _previewCts?.Cancel();
         Images.Clear();
         PreviewBitmap = null;
         TotalPages = 0;
