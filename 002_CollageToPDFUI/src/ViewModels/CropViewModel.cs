@@ -12,7 +12,7 @@ using System.Windows.Media.Imaging;
 namespace CollageToPDF.UI.ViewModels;
 
 /// <summary>ViewModel para el editor de recorte y ajuste de tamaño de imágenes.</summary>
-public class CropViewModel : INotifyPropertyChanged
+public class CropViewModel : INotifyPropertyChanged, IDisposable
 {
     // ─── Estado de arrastre ───────────────────────────────────────────────────
     public enum HandleType { None, TopLeft, Top, TopRight, Left, Right, BottomLeft, Bottom, BottomRight, Inside }
@@ -731,5 +731,16 @@ public class CropViewModel : INotifyPropertyChanged
             OutputWidth = w;
             OutputHeight = h;
         }
+    }
+
+    /// <summary>
+    /// Releases the original and working bitmaps when the editor closes. ProcessedResult is a
+    /// separate copy and stays with the caller.
+    /// </summary>
+    public void Dispose()
+    {
+        _originalBitmap?.Dispose();
+        _workingCopy?.Dispose();
+        _originalBitmap = _workingCopy = null;
     }
 }

@@ -323,8 +323,9 @@ public partial class CropWindow : Window
     {
         base.OnClosed(e);
         // Handlers are removed so the view model does not keep a closed window reachable or call
-        // into it.
+        // into it, and its bitmaps are released.
         _vm.RequestClose -= OnRequestClose;
         _vm.OverlayChanged -= OnOverlayChanged;
+        _vm.Dispose();
     }
 }
