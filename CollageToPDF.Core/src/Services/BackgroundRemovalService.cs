@@ -70,11 +70,11 @@ namespace CollageToPDF.Core.Services
             };
             
             // Promedio simple de las esquinas (suavizado)
-            int r = (int)(corners.Sum(c => c.Red) / 4);
+            int r = corners.Sum(c => c.Red) / 4;
             // Each channel sum is at most 4 * 255, and integer division by 4 keeps the average in
             // 0..255. For example, 250 + 250 + 251 + 255 = 1006, and 1006 / 4 = 251.
-            int g = (int)(corners.Sum(c => c.Green) / 4);
-            int b = (int)(corners.Sum(c => c.Blue) / 4);
+            int g = corners.Sum(c => c.Green) / 4;
+            int b = corners.Sum(c => c.Blue) / 4;
             
             return new SKColor((byte)r, (byte)g, (byte)b);
         }

@@ -52,7 +52,7 @@ namespace CollageToPDF.Core.Services
 
     public class InkEstimator
     {
-        // Threshold: consider a cell filled beyond this CMYK fraction as "ink used"
+        // Threshold: consider a pixel inked beyond this CMYK fraction as "ink used"
         private const double Threshold = 0.01;
 
         /// <summary>
@@ -88,10 +88,8 @@ namespace CollageToPDF.Core.Services
                 var bmp = pageBitmaps[i];
                 if (bmp == null) continue;
 
-                var (pc, pm, py, pk, hasColor, areaUsed) = AnalysePage(bmp, isColorPrint);
+                var (cc, cm, cy, ck, hasColor, areaUsed) = AnalysePage(bmp, isColorPrint);
                 if (hasColor) anyColor = true;
-
-                double cc = pc, cm = pm, cy = py, ck = pk;
 
                 // Convert to % of a full A4 sheet at standard 5%/page ink prices
                 decimal costC = cCart != null && cCart.Yield > 0
@@ -168,7 +166,7 @@ namespace CollageToPDF.Core.Services
 
             double sumC = 0, sumM = 0, sumY = 0, sumK = 0;
             bool hasChroma = false;
-            int usedCells = 0; // For AreaUsedPercent
+            int usedPixels = 0; // For AreaUsedPercent
 
             if (isColorPrint)
             {
@@ -195,7 +193,7 @@ namespace CollageToPDF.Core.Services
                         // Threshold 0.01 means about 1% of a channel, so near-white pixels do not
                         // count as used area.
                         if (pc > Threshold || pm > Threshold || py > Threshold || pk > Threshold)
-                            usedCells++; // A page area "used" by ink
+                            usedPixels++; // A page area "used" by ink
                         // Only C, M or Y mark chroma, so pure grey or black ink alone keeps the
                         // page B&W.
                         if (!hasChroma && (pc > Threshold || pm > Threshold || py > Threshold))
@@ -223,7 +221,7 @@ namespace CollageToPDF.Core.Services
                         double ink = 1.0 - (luminance / 255.0);
 
                         sumK += ink;
-                        if (ink > Threshold) usedCells++;
+                        if (ink > Threshold) usedPixels++;
                     }
                 }
                 // In this mode only K is filled, so C, M and Y come out as 0.
@@ -236,7 +234,7 @@ namespace CollageToPDF.Core.Services
             double cm = sumM / total * 100;
             double cy = sumY / total * 100;
             double ck = sumK / total * 100;
-            double areaUsed = total > 0 ? (double)usedCells / total * 100 : 0;
+            double areaUsed = total > 0 ? (double)usedPixels / total * 100 : 0;
 
             return (cc, cm, cy, ck, hasChroma, areaUsed);
         }
