@@ -99,8 +99,8 @@ public class MainViewModel : INotifyPropertyChanged
     public PageConfig CurrentConfig => new(
         PageWidthMm: 215.9f,
         PageHeightMm: 279.4f,
-        MarginMm: (float)_marginMm,
-        SpacingMm: (float)_spacingMm);
+        MarginMm: _marginMm,
+        SpacingMm: _spacingMm);
 
     public bool IsGenerating
     {
@@ -395,20 +395,13 @@ public class MainViewModel : INotifyPropertyChanged
         {
             // Snapshot estable de los valores en el UI thread
             var images = Images.ToList();
-            int marginMmSnap = _marginMm;
-            int spacingMmSnap = _spacingMm;
-            var config = new PageConfig(
-                PageWidthMm: 215.9f,
-                PageHeightMm: 279.4f,
-                MarginMm: marginMmSnap,
-                SpacingMm: spacingMmSnap);
+            var config = CurrentConfig;
             string? gridOption = SelectedGridOverride == "Auto" ? null : SelectedGridOverride;
-            int? perPage = null;
 
             (SKBitmap bitmap, int pages) = await Task.Run(() =>
             {
                 token.ThrowIfCancellationRequested();
-                var layout = GridService.CalculateGrid(images.Count, perPage, gridOption, config);
+                var layout = GridService.CalculateGrid(images.Count, null, gridOption, config);
 
                 token.ThrowIfCancellationRequested();
                 int capacity = layout.Capacity;
@@ -522,7 +515,7 @@ public class MainViewModel : INotifyPropertyChanged
         var pageImages = images.Take(imagesToRender).ToList();
 
         // Paint reutilizable fuera de los loops
-        var spacingPaint = new SKPaint
+        var cellBorderPaint = new SKPaint
         {
             Style = SKPaintStyle.Stroke,
             Color = new SKColor(222, 222, 222),
@@ -562,7 +555,7 @@ public class MainViewModel : INotifyPropertyChanged
                         }
                         catch { }
 
-                        canvas.DrawRect(x, y, cellW, cellH, spacingPaint);
+                        canvas.DrawRect(x, y, cellW, cellH, cellBorderPaint);
                     }
                 }
             }
@@ -571,7 +564,7 @@ public class MainViewModel : INotifyPropertyChanged
         }
         finally
         {
-            spacingPaint.Dispose();
+            cellBorderPaint.Dispose();
         }
     }
 
@@ -606,17 +599,12 @@ public class MainViewModel : INotifyPropertyChanged
         {
             var imagePaths = Images.Select(i => i.FilePath).ToList();
             // Snapshot en UI thread
-            int marginMmSnap2 = _marginMm;
-            int spacingMmSnap2 = _spacingMm;
-            var config = new PageConfig(
-                PageWidthMm: 215.9f, PageHeightMm: 279.4f,
-                MarginMm: marginMmSnap2, SpacingMm: spacingMmSnap2);
+            var config = CurrentConfig;
             string? gridOption = SelectedGridOverride == "Auto" ? null : SelectedGridOverride;
-            int? perPage = null;
 
             await Task.Run(() =>
             {
-                var layout = GridService.CalculateGrid(imagePaths.Count, perPage, gridOption, config);
+                var layout = GridService.CalculateGrid(imagePaths.Count, null, gridOption, config);
                 PdfService.GeneratePdf(imagePaths, layout, config, saveDialog.FileName, 150f);
             });
 
@@ -738,17 +726,12 @@ public class MainViewModel : INotifyPropertyChanged
         try
         {
             var imagePaths = Images.Select(i => i.FilePath).ToList();
-            int marginMmSnap3 = _marginMm;
-            int spacingMmSnap3 = _spacingMm;
-            var config = new PageConfig(
-                PageWidthMm: 215.9f, PageHeightMm: 279.4f,
-                MarginMm: marginMmSnap3, SpacingMm: spacingMmSnap3);
+            var config = CurrentConfig;
             string? gridOption = SelectedGridOverride == "Auto" ? null : SelectedGridOverride;
-            int? perPage = null;
 
             var pageBitmaps = await Task.Run(() =>
             {
-                var layout = GridService.CalculateGrid(imagePaths.Count, perPage, gridOption, config);
+                var layout = GridService.CalculateGrid(imagePaths.Count, null, gridOption, config);
                 return RenderAllPagesForPrint(imagePaths, config, layout);
             });
 
