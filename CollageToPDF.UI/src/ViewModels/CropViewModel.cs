@@ -286,9 +286,9 @@ public class CropViewModel : INotifyPropertyChanged, IDisposable
         int origH = _workingCopy.Height;
         
         // Calcular escala para preview (máximo 700px)
-        const int MAX_PREVIEW = 700;
+        const int MAX_PREVIEW_W = 700;
         const int MAX_PREVIEW_H = 550;
-        float scale = Math.Min((float)MAX_PREVIEW / origW, (float)MAX_PREVIEW_H / origH);
+        float scale = Math.Min((float)MAX_PREVIEW_W / origW, (float)MAX_PREVIEW_H / origH);
         
         int previewW = (int)(origW * scale);
         int previewH = (int)(origH * scale);

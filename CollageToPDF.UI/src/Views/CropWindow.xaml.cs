@@ -102,10 +102,10 @@ public partial class CropWindow : Window
             var crop = _vm.CropRect;
             // CropRect is normalized to 0..1, so it is scaled by the preview size. Example: X=0.25
             // on an 800-pixel-wide preview puts the left edge at 200.
-            float cx = (float)(crop.X * w);
-            float cy = (float)(crop.Y * h);
-            float cw = (float)(crop.W * w);
-            float ch = (float)(crop.H * h);
+            float cx = crop.X * w;
+            float cy = crop.Y * h;
+            float cw = crop.W * w;
+            float ch = crop.H * h;
 
             using (var overlayPaint = new SKPaint { Color = new SKColor(0, 0, 0, 136), Style = SKPaintStyle.Fill })
             {
