@@ -34,7 +34,7 @@ namespace CollageToPDF.UI.ViewModels
         [NotifyPropertyChangedFor(nameof(ShowActivationSections))]
         private bool _showStatusOnly;
 
-        // State 3 display properties
+        // Activated license status display properties
         [ObservableProperty] private string _title = "Activación de Licencia";
         [ObservableProperty] private string _serialDisplay = string.Empty;
         [ObservableProperty] private string _licenseTypeDisplay = string.Empty;
@@ -67,7 +67,7 @@ namespace CollageToPDF.UI.ViewModels
             // branch even if its type is "demo" or "expired".
             if (stored != null && !string.IsNullOrEmpty(stored.Serial))
             {
-                // State 3: Show activated license status, skip buttons
+                // Show activated license status, skip buttons
                 _demoMessage = "Ya tienes una licencia activada con código.";
                 _canActivateDemo = false;
                 _showStatusOnly = true;
@@ -97,7 +97,7 @@ namespace CollageToPDF.UI.ViewModels
                 _canContinue = false;
             }
 
-            // Populate State 3 display properties
+            // Populate the activated license status display properties
             PopulateStatus(stored);
 
             // Expiration warning
